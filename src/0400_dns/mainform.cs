@@ -75,9 +75,7 @@ namespace DNSBLCheck
 
         private string ServerText()
         {
-            var names = new List<string>();
-            foreach (IPAddress ip in cfg.DnsServers) names.Add(ip.ToString());
-            return "DNS server: " + (names.Count > 0 ? string.Join(", ", names) : "none") +
+            return "DNS server: " + (cfg.DnsServers.Count > 0 ? string.Join(", ", cfg.DnsServers) : "none") +
                    (cfg.DnsServersFromIni ? " (from DNSBLCheck.ini)" : " (of this computer)");
         }
 
