@@ -91,7 +91,7 @@ dnsbl.kempt.net
             }
 
             string[] lines = File.Exists(path) ? File.ReadAllLines(path, Encoding.Default) :
-                             DefaultIni.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                             DefaultIni.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
 
             string section = "";
             var known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
